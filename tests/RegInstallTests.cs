@@ -41,9 +41,9 @@ namespace RegInstall.Tests
 			return Run(regFile);
 		}
 
-		private static object Value(string name, string subKey = "")
+		private static object Value(string name)
 		{
-			return Registry.GetValue(Root + subKey, name, null);
+			return Registry.GetValue(Root, name, null);
 		}
 
 		[Fact]
