@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 
@@ -47,12 +49,15 @@ namespace RegInstall
 		}
 
 		/// <summary>
-		/// Drops the first and last characters after trimming, whether or not they are quotes. A
-		/// string shorter than 2 characters makes Substring throw.
+		/// Trims the string and drops its enclosing double quotes, when it has them.
 		/// </summary>
 		private string removeDoubleQuote(string src)
 		{
 			string ret = src.Trim();
+			if(ret.Length < 2 || !ret.StartsWith("\"") || !ret.EndsWith("\""))
+			{
+				return ret;
+			}
 			return ret.Substring(1, ret.Length - 2);
 		}
 
@@ -101,7 +106,8 @@ namespace RegInstall
 
 				if(szValueName.Equals("@") || szValueName.ToLower().Equals("default"))
 				{
-					szValue = removeDoubleQuote(szValue);
+					// \\ and \" stand for \ and ".
+					szValue = Regex.Replace(removeDoubleQuote(szValue), @"\\([\\""])", "$1");
 					setREG_SZ(sKey, "", szValue);
 				}
 				else
@@ -189,12 +195,21 @@ namespace RegInstall
 				if(szTemp.ToLower().StartsWith("multi_sz:"))
 				{
 					szTemp = szTemp.Substring(9);
-					// Every comma-separated item is unquoted, so each must be at least 2
-					// characters long.
+					// Either quoted strings, or hex bytes as above: UTF-16LE strings, each ended by a null.
 					szValue = szTemp.Split(',');
 					for(int i=0; i<szValue.Length; i++)
 					{
 						szValue[i] = removeDoubleQuote(szValue[i]);
+					}
+					if(!szTemp.TrimStart().StartsWith("\""))
+					{
+						byte[] binary = new byte[szValue.Length];
+						for(int i=0; i<szValue.Length; i++)
+						{
+							string szByte = szValue[i].ToLower();
+							binary[i] = Byte.Parse(szByte.StartsWith("0x") ? szByte.Substring(2) : szByte, NumberStyles.HexNumber);
+						}
+						szValue = Encoding.Unicode.GetString(binary).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
 					}
 					
 					setREG_MULTI_SZ(sKey, szValueName, szValue);
@@ -237,8 +252,6 @@ namespace RegInstall
 				if(szTemp.ToLower().StartsWith("hex:"))
 				{
 					szTemp = szTemp.Substring(4);
-					// Removes one character from each end of the byte list, so the list must be
-					// wrapped in one extra character on each side.
 					szTemp = removeDoubleQuote(szTemp);
 					szValue = szTemp.Split(',');
 					binary = new byte[szValue.Length];
@@ -303,7 +316,8 @@ namespace RegInstall
 					}
 				}
 
-				szTemp = removeDoubleQuote(szTemp);
+				// \\ and \" stand for \ and ".
+				szTemp = Regex.Replace(removeDoubleQuote(szTemp), @"\\([\\""])", "$1");
 
 				setREG_SZ(sKey, szValueName, szTemp);
 			}
@@ -358,6 +372,12 @@ namespace RegInstall
 							continue;
 						}
 					
+						// Version header of an exported file
+						if(sLine.StartsWith("Windows Registry Editor Version") || sLine.Equals("REGEDIT4"))
+						{
+							continue;
+						}
+
 						//섹션 라인
 						if(isKey(sLine))
 						{
@@ -394,6 +414,7 @@ namespace RegInstall
 				// Commits the changes made so far under these two roots before the tool exits.
 				Microsoft.Win32.Registry.LocalMachine.Flush();
 				Microsoft.Win32.Registry.CurrentUser.Flush();
+				sr.Close();
 				sr = null;
 
 				return 0;

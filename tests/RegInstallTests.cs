@@ -50,6 +50,7 @@ namespace RegInstall.Tests
 		public void InstallWritesEachKindUnderItsKey()
 		{
 			string output = Install(
+				"Windows Registry Editor Version 5.00\n" +
 				"; a comment\n" +
 				"[ROOT]\n" +
 				"\"@\"=\"first default\"\n" +
@@ -57,10 +58,15 @@ namespace RegInstall.Tests
 				"\"Max\"=dword:ffffffff\n" +
 				"\n" +
 				"\"Names\"=multi_sz:\"one\",\"two\"\n" +
+				"\"Hex Names\"=multi_sz:0x61,0x00,0x00,0x00,62,00,63,00,00,00,00,00\n" +
 				"\"Data\"=hex:\"0x01,0x02,ff\"\n" +
+				"\"Plain Data\"=hex:0x52,00,61\n" +
+				"\"Path\"=\"C:\\\\Program Files\\\\\\\"App\\\"\"\n" +
 				"[ROOT\\Second]\n" +
 				"\"Default\"=\"second default\"\n" +
-				"\"Query\"=\"a=b\"\n");
+				"\"Query\"=\"a=b\"\n" +
+				"[ROOT\\Third]\n" +
+				"@=\"C:\\\\Third\"\n");
 
 			Assert.Equal("", output);
 			using(RegistryKey key = Registry.CurrentUser.OpenSubKey(TestKey))
@@ -72,8 +78,11 @@ namespace RegInstall.Tests
 				Assert.Equal(-1, key.GetValue("Max"));
 				Assert.Equal(new[] { "one", "two" }, key.GetValue("Names"));
 				Assert.Equal(RegistryValueKind.MultiString, key.GetValueKind("Names"));
+				Assert.Equal(new[] { "a", "bc" }, key.GetValue("Hex Names"));
 				Assert.Equal(new byte[] { 1, 2, 255 }, key.GetValue("Data"));
 				Assert.Equal(RegistryValueKind.Binary, key.GetValueKind("Data"));
+				Assert.Equal(new byte[] { 0x52, 0, 0x61 }, key.GetValue("Plain Data"));
+				Assert.Equal(@"C:\Program Files\""App""", key.GetValue("Path"));
 			}
 			using(RegistryKey key = Registry.CurrentUser.OpenSubKey(TestKey + @"\Second"))
 			{
@@ -81,6 +90,7 @@ namespace RegInstall.Tests
 				Assert.Equal("a=b", key.GetValue("Query"));
 				Assert.Equal(RegistryValueKind.String, key.GetValueKind("Query"));
 			}
+			Assert.Equal(@"C:\Third", Registry.GetValue(Root + @"\Third", "", null));
 		}
 
 		[Theory]
