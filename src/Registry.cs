@@ -173,7 +173,7 @@ namespace RegInstall
 		{
 			// SetValue expects sKey to begin with a root name such as HKEY_LOCAL_MACHINE, and it
 			// creates the key if it is missing.
-			Microsoft.Win32.Registry.SetValue(sKey, sName, (int)dw32, RegistryValueKind.DWord);	
+			Microsoft.Win32.Registry.SetValue(sKey, sName, dw32, RegistryValueKind.DWord);	
 			return true;
 		}
 
@@ -229,7 +229,7 @@ namespace RegInstall
 
 		public bool setREG_MULTI_SZ(string sKey, string sName, string[] sLineArray)
 		{
-			Microsoft.Win32.Registry.SetValue(sKey, sName, (string[])sLineArray, RegistryValueKind.MultiString);	
+			Microsoft.Win32.Registry.SetValue(sKey, sName, sLineArray, RegistryValueKind.MultiString);	
 			return true;
 		}
 
@@ -284,7 +284,7 @@ namespace RegInstall
 
 		public bool setREG_BINARY(string sKey, string sName, byte[] binary)
 		{
-			Microsoft.Win32.Registry.SetValue(sKey, sName, (byte[])binary, RegistryValueKind.Binary);	
+			Microsoft.Win32.Registry.SetValue(sKey, sName, binary, RegistryValueKind.Binary);	
 			return true;
 		}
 
@@ -331,7 +331,7 @@ namespace RegInstall
 
 		public bool setREG_SZ(string sKey, string sName, string sValue)
 		{
-			Microsoft.Win32.Registry.SetValue(sKey, sName, (string)sValue, RegistryValueKind.String);	
+			Microsoft.Win32.Registry.SetValue(sKey, sName, sValue, RegistryValueKind.String);	
 			return true;
 		}
 
