@@ -79,10 +79,10 @@ namespace RegInstall
 			{
 				return "";
 			}
-			string OutputArray = sLine.Substring(1);
-			OutputArray = OutputArray.Substring(0, OutputArray.Length - 1);
+			string sKey = sLine.Substring(1);
+			sKey = sKey.Substring(0, sKey.Length - 1);
 
-			return OutputArray;
+			return sKey;
 		}
 
 		//기본값인지 여부를 알려줌
