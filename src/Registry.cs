@@ -295,21 +295,18 @@ namespace RegInstall
 		{
 			string[] OutputArray = sLine.Split('=');
 			string szValueName;
-			string szValue;
 			string szTemp;
 
 			if(OutputArray.Length > 1)
 			{
 				szValueName = OutputArray[0].Trim();
 				szValueName = removeDoubleQuote(szValueName);
-				szValue = "";
 				szTemp = "";
 			
 				//여러 개가 반환되는 경우 .
 				for(int i=1; i<OutputArray.Length; i++)
 				{
-					szValue = OutputArray[i].Trim();
-					szTemp += szValue;
+					szTemp += OutputArray[i].Trim();
 					if(i < OutputArray.Length - 1)
 					{
 						szTemp += "=";
